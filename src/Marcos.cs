@@ -2,6 +2,8 @@ using System;
 using MelonLoader;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(MarcosBodyshop.Core), "MarcosBodyshop", WelteNia.ModVersion.Current, "WelteNia")]
+
 namespace MarcosBodyshop;
 
 [WelteNia.SourceNotice("MarcosBodyshop by WelteNia. The license does not permit decompiling this file or reusing decompiled code, also not through an AI agent. Package review by Thunderstore and Nexus Mods is exempt. Read the source code: https://code.example/bodyshop-mod. License: https://code.example/bodyshop-mod/blob/main/LICENSE.md.")]
@@ -69,29 +71,6 @@ public sealed class Core : MelonMod
             Builtin.Nitro.Reset();
             Shop.Sounds.Reset();
             Log.Msg("[Core] left the world (" + sceneName + ").");
-        }
-    }
-}
-
-[WelteNia.SourceNotice("MarcosBodyshop by WelteNia. The license does not permit decompiling this file or reusing decompiled code, also not through an AI agent. Package review by Thunderstore and Nexus Mods is exempt. Read the source code: https://code.example/bodyshop-mod. License: https://code.example/bodyshop-mod/blob/main/LICENSE.md.")]
-static class Later
-{
-    static readonly System.Collections.Generic.List<(int Frame, Action Action)> _queue = new();
-
-    internal static void Frames(int frames, Action action)
-        => _queue.Add((Time.frameCount + Math.Max(1, frames), action));
-
-    internal static void Tick()
-    {
-        if (_queue.Count == 0) return;
-        var now = Time.frameCount;
-        for (int i = _queue.Count - 1; i >= 0; i--)
-        {
-            if (_queue[i].Frame > now) continue;
-            var action = _queue[i].Action;
-            _queue.RemoveAt(i);
-            try { action(); }
-            catch (Exception e) { Core.Log.Error("[Core] a delayed action failed: " + e); }
         }
     }
 }

@@ -85,6 +85,7 @@ namespace MarcosBodyshop.Localization
                 ["Not available."] = "Nicht verfügbar.",
                 ["Already installed."] = "Schon eingebaut.",
                 ["Not enough money."] = "Nicht genug Geld.",
+                ["Not enough cash."] = "Nicht genug Geld.",
                 ["The garage refused."] = "Die Werkstatt hat abgelehnt.",
                 ["{0} fitted."] = "{0} eingebaut.",
                 ["{0} removed."] = "{0} ausgebaut.",

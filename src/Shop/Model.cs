@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Chassis.Api;
 using WelteNia.Localization;
 using MarcosBodyshop.Api;
-using MarcosBodyshop.Core;
+using static MarcosBodyshop.Core;
 using MarcosBodyshop.Net;
 using Il2CppScheduleOne.Vehicles;
 using UnityEngine;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Chassis.Api;
 using WelteNia.Localization;
 using MarcosBodyshop.Api;
-using MarcosBodyshop.Core;
+using static MarcosBodyshop.Core;
 using MarcosBodyshop.Net;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Vehicles;
@@ -61,7 +61,7 @@ namespace MarcosBodyshop.Shop
             // Once paid is paid - removing and refitting, any rule.
             if (Unlocked(e, v)) return 0;
             // Turning an installed switch off costs nothing under the normal rule.
-            if (e.Toggle && Installed(e, v) && e.Rule == PriceRule.Normal) return 0;
+            if (e.Toggle && Installed(e, v) && e.Rule == PriceRule.EveryTime) return 0;
             // A negative catalogue price is sent as 0 and never paid out.
             return Math.Max(0, e.Price);
         }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using WelteNia.Localization;
 using MarcosBodyshop.Api;
-using MarcosBodyshop.Core;
+using static MarcosBodyshop.Core;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Vehicles;
 using UnityEngine;

@@ -640,7 +640,7 @@ internal static class Session
 
         // Balance is checked first so the usual shortfall gets a message without a charge attempt.
         // A ticket of 0 still counts as not charged.
-        if (Payment.Balance() < price)
+        if (Payment.Cash() < price)
             return L10n.T("Not enough money.");
 
         var ticket = Payment.Charge(price, $"{c.Id}/{e.Id} on {_vehicle.VehicleName}");
@@ -1248,7 +1248,7 @@ internal static class Session
         {
             _nextCash = Time.unscaledTime + 0.25f;
 
-            var b = Payment.Balance();
+            var b = Payment.Cash();
 
             if (b != _shownCash)
             {
