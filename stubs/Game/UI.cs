@@ -9,6 +9,7 @@ using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Vehicles;
 using UnityEngine;
 using UnityEngine.Audio;
+using UnityEngine.InputSystem;
 using UnityEngine.UI;
 
 namespace Il2CppScheduleOne.UI
@@ -214,12 +215,18 @@ namespace Il2CppScheduleOne
 
         static readonly List<(Action call, Func<bool> when, int priority)> _exit = new();
 
+        // The game reads Escape each frame.
+        static GameInput()
+        {
+            EngineHost.Stepped += _ => { if (Keyboard.current.escapeKey.wasPressedThisFrame) PressEscape(); };
+        }
+
         public static void RegisterExitListener(Action listener, Func<bool> condition, int priority, bool alwaysCall)
         {
             _exit.Add((listener, condition, priority));
         }
 
-        // Host: an Escape press. The listener of the highest priority (the later one on a tie) whose condition holds
+        // An Escape press (EngineHost.Press(Key.Escape), or the host calls this). The listener of the highest priority (the later one on a tie) whose condition holds
         // takes it; false when none did.
         public static bool PressEscape()
         {

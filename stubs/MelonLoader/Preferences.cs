@@ -62,10 +62,10 @@ namespace MelonLoader
             }
         }
 
-        public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name = null, string description = null)
+        public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T defaultValue, string displayName = null, string description = null)
         {
             if (_entries.TryGetValue(identifier, out var old)) return (MelonPreferences_Entry<T>)old;
-            var entry = new MelonPreferences_Entry<T>(this, identifier, default_value, description);
+            var entry = new MelonPreferences_Entry<T>(this, identifier, defaultValue, description);
             _entries[identifier] = entry;
             return entry;
         }
