@@ -52,6 +52,9 @@ namespace MelonLoader
     {
         internal static string LogFile;
 
+        /// <summary>Host side: every line as it is written.</summary>
+        public static event Action<string> Logged;
+
         // A line on the console and in Latest.log: "[HH:mm:ss.fff] [Name] [WARNING] text".
         internal static void Write(string name, string level, string text)
         {
@@ -59,6 +62,7 @@ namespace MelonLoader
                 + (string.IsNullOrEmpty(name) ? "" : " [" + name + "]")
                 + (level == null ? "" : " [" + level + "]") + " " + text;
             Console.WriteLine(line);
+            Logged?.Invoke(line);
             if (LogFile != null) File.AppendAllText(LogFile, line + Environment.NewLine);
         }
 

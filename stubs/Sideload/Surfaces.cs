@@ -40,7 +40,7 @@ namespace Sideload.Api
             }
             if (html == null)
             {
-                MelonLogger.Error("[Sideload] surface '" + id + "': no embedded resource '" + bundle + "' in any loaded assembly.");
+                MelonLogger.Error("surface '" + id + "': no embedded resource '" + bundle + "' in any loaded assembly.");
                 return null;
             }
             Unmount(id);
@@ -94,7 +94,7 @@ namespace Sideload.Api
         public string Call(string name, string arg)
         {
             if (_calls.TryGetValue(name, out var f)) return f(arg);
-            MelonLogger.Warning("[Sideload] surface '" + Id + "': no handler for '" + name + "'.");
+            MelonLogger.Warning("surface '" + Id + "': no handler for '" + name + "'.");
             return null;
         }
     }

@@ -48,7 +48,7 @@ namespace UnityEngine
         public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
 
-        internal static string F(float v, string format) => v.ToString(format, CultureInfo.InvariantCulture);
+        internal static string F(float v, string format) => (v + 0f).ToString(format, CultureInfo.InvariantCulture);   // + 0 turns -0 into 0
         public override string ToString() => ToString("F2");
         public string ToString(string format) => $"({F(x, format)}, {F(y, format)}, {F(z, format)})";
         public string ToString(string format, IFormatProvider provider) => ToString(string.IsNullOrEmpty(format) ? "F2" : format);
@@ -116,7 +116,7 @@ namespace UnityEngine
         private static float Wrap(float rad)
         {
             var d = rad * Mathf.Rad2Deg % 360f;
-            return d < 0f ? d + 360f : d;
+            return d < 0f ? d + 360f : d + 0f;
         }
 
         public static Quaternion FromToRotation(Vector3 from, Vector3 to)
