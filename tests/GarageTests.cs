@@ -31,17 +31,21 @@ public sealed class GarageTests : GameTest
         try
         {
             Assert.Contains("choice: Pimp my ride", Do("talk"));
+            // A raised floor under the yard spot: the car is parked on it.
+            var ramp = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            ramp.transform.position = new Vector3(11.72f, 0.1f, -18f);
+            ramp.transform.localScale = new Vector3(3f, 0.2f, 6f);
             var seen = Open();
             Assert.True(BodyshopApi.IsOpen);
             foreach (var line in new[] { "fade: out", "page: mounted marcosbodyshop", "fade: in", "page: cash 20000" })
                 Assert.Contains(line, seen);
             Assert.Contains(seen, l => l.StartsWith("sound: goat-uk-drill-music-20930") && l.EndsWith(" loop"));
-            // Parked with its middle on the yard spot, turned to the yard's yaw, on the floor.
+            // Parked with its middle on the yard spot, turned to the yard's yaw.
             var middle = Session.Bounds(World.Car).center;
             Assert.Equal(11.72f, middle.x, 2);
             Assert.Equal(-18f, middle.z, 2);
             Assert.Equal(240f, World.Car.transform.rotation.eulerAngles.y, 1);
-            Assert.Equal(0f, World.Car.transform.position.y, 3);
+            Assert.Equal(0.2f, World.Car.transform.position.y, 3);
             // The camera looks at the car, the menu's state is in force.
             Assert.True(Cam.TransformOverridden);
             Assert.Contains(seen, l => l.StartsWith("camera: at"));
@@ -89,6 +93,16 @@ public sealed class GarageTests : GameTest
         try { Assert.Contains(Open(), l => l.StartsWith("marco: Sideload is ")); }
         finally { melons.Insert(at, sideload); }
         Assert.False(BodyshopApi.IsOpen);
+
+        // Sideload without surfaces: the page cannot mount, and the garage is handed back.
+        Sideload.Api.Surfaces.Available = false;
+        try
+        {
+            var seen = Open();
+            Assert.Contains("notice: The menu could not open. Details are in MelonLoader/Latest.log.", seen);
+            Assert.Equal("net: to clients MRCO|lock|marco|", seen.Last(l => l.Contains("|lock|")));
+        }
+        finally { Sideload.Api.Surfaces.Available = true; }
 
         // The car without its network id yet.
         var id = World.Car.NetworkObject.ObjectId;

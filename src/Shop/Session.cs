@@ -241,8 +241,11 @@ internal static class Session
             Core.Log.Error($"[Menu] opening garage '{garage}' failed: {ex}");
 
             // Close also undoes whatever OpenNow got through before throwing. As _open is still
-            // false, it neither tells the host nor raises the menu event.
+            // false, it neither tells the host nor raises the menu event, so the grant is handed
+            // back here.
             Close("the menu failed to open");
+
+            ShopNet.ToHost("req.close", garage, ShopNet.MyCode());
 
             Hud.Notify(L10n.T("The menu could not open. Details are in MelonLoader/Latest.log."));
         }
