@@ -13,15 +13,22 @@ namespace MelonLoader
     {
         internal static string FilePath;
         static TomlDocument _doc;
+        static DateTime _stamp;
+        // Counts the reads of the file, so entries know when to take their value from it again.
+        internal static int Reads;
         static readonly Dictionary<string, MelonPreferences_Category> _categories = new Dictionary<string, MelonPreferences_Category>();
 
-        // The file as read at the first use after MelonHost.Start; tables of other mods are kept.
+        // The file as read at the first use after MelonHost.Start, and read again once it was changed on
+        // disk by someone else; tables of other mods are kept.
         internal static TomlDocument Doc
         {
             get
             {
-                if (_doc != null) return _doc;
-                try { _doc = FilePath != null && File.Exists(FilePath) ? new TomlParser().Parse(File.ReadAllText(FilePath)) : null; }
+                var exists = FilePath != null && File.Exists(FilePath);
+                if (_doc != null && (!exists || File.GetLastWriteTimeUtc(FilePath) == _stamp)) return _doc;
+                _doc = null;
+                Reads++;
+                try { if (exists) { _stamp = File.GetLastWriteTimeUtc(FilePath); _doc = new TomlParser().Parse(File.ReadAllText(FilePath)); } }
                 catch (Exception e) { MelonLogger.Write("MelonLoader", "ERROR", "MelonPreferences.cfg could not be read, starting empty: " + e.Message); }
                 return _doc ??= TomlDocument.CreateEmpty();
             }
@@ -34,6 +41,7 @@ namespace MelonLoader
             if (FilePath == null) return;
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
             File.WriteAllText(FilePath, Doc.SerializedValue);
+            _stamp = File.GetLastWriteTimeUtc(FilePath);
         }
 
         public static MelonPreferences_Category CreateCategory(string identifier, string displayName)
@@ -76,12 +84,14 @@ namespace MelonLoader
         readonly MelonPreferences_Category _cat;
         readonly string _id, _description;
         T _value;
+        int _read;
 
         internal MelonPreferences_Entry(MelonPreferences_Category cat, string id, T defaultValue, string description)
         {
             _cat = cat; _id = id; _description = description; _value = defaultValue;
             // A value already in the file wins; an unreadable one is replaced by the default.
             var stored = cat.Table.TryGetValue(id, out var v) ? v : null;
+            _read = MelonPreferences.Reads;
             try { if (stored != null) { _value = FromToml(stored); return; } }
             catch (Exception e) { MelonLogger.Write("MelonLoader", "WARNING", $"{cat.Identifier}.{id}: '{stored.StringValue}' is not a {typeof(T).Name} ({e.Message}); the default is used."); }
             Store();
@@ -89,7 +99,15 @@ namespace MelonLoader
 
         public T Value
         {
-            get => _value;
+            get
+            {
+                // The file was read again: its value, if it still holds a readable one, wins.
+                var t = _cat.Table;
+                if (_read != MelonPreferences.Reads && t.TryGetValue(_id, out var v))
+                    try { _value = FromToml(v); } catch (Exception) { }
+                _read = MelonPreferences.Reads;
+                return _value;
+            }
             set
             {
                 if (EqualityComparer<T>.Default.Equals(_value, value)) return;
