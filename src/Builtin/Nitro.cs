@@ -137,7 +137,8 @@ internal static class Nitro
         }
         else
         {
-            _sinceNitro += dt;
+            // Holding the key on an empty tank keeps the wait at 0, so it never burns a sliver.
+            _sinceNitro = wantOn ? 0f : _sinceNitro + dt;
             // Refills only after RechargeDelay seconds without burning, then goes from empty to
             // full in NitroRecharge seconds. Any burn restarts the wait.
             if (_sinceNitro >= RechargeDelay && burnt < 1f)
