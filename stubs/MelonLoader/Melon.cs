@@ -35,7 +35,7 @@ namespace MelonLoader
         internal static readonly List<MelonBase> Melons = new List<MelonBase>();
         public static IReadOnlyList<MelonBase> RegisteredMelons => Melons;
 
-        public MelonInfoAttribute Info { get; internal set; }
+        public MelonInfoAttribute Info { get; set; } // host: set to stand for another version
         public MelonLogger.Instance LoggerInstance { get; internal set; }
         public Harmony HarmonyInstance { get; internal set; }
         public MelonAssembly MelonAssembly { get; internal set; }

@@ -44,6 +44,12 @@ namespace UnityEngine
         // A shader of the world, found by Shader.Find; properties are the names Material.HasProperty knows.
         public static Shader AddShader(string name, params string[] properties) => Shader.World[name] = new Shader(name, properties);
 
+        // A scene change: every root game object goes, except those kept by DontDestroyOnLoad.
+        public static void UnloadScene()
+        {
+            foreach (var g in GameObject.Roots.ToArray()) if (!g.KeepOnLoad) Object.Destroy(g);
+        }
+
         public static void Reset()
         {
             foreach (var o in Object.Live.ToArray()) o.Dead = true;
