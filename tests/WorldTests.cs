@@ -129,12 +129,17 @@ public sealed class WorldTests : GameTest
     }
 
     [Fact]
-    public void AThrowingHandlerIsLoggedAndThePurchaseAndTheCloseStand()
+    public void AThrowingHandlerIsLoggedAndThePurchaseTheCloseAndTheLaterHandlersStand()
     {
+        var heard = new List<string>();
         Action<LandVehicle, string, string> bought = (v, c, e) => throw new InvalidOperationException("boom");
+        Action<LandVehicle, string, string> bought2 = (v, c, e) => heard.Add(c + "/" + e);
         Action<LandVehicle, bool> menu = (v, open) => throw new InvalidOperationException("boom");
+        Action<LandVehicle, bool> menu2 = (v, open) => heard.Add("open " + open);
         BodyshopApi.Purchased += bought;
+        BodyshopApi.Purchased += bought2;
         BodyshopApi.MenuChanged += menu;
+        BodyshopApi.MenuChanged += menu2;
         try
         {
             Open();
@@ -146,8 +151,9 @@ public sealed class WorldTests : GameTest
             Do("shop.close");
             Assert.True(Logged("[Api] a MenuChanged handler failed"));
             Assert.False(BodyshopApi.IsOpen);
+            Assert.Equal(new[] { "open True", "horn/bodyshop_twotone", "open False" }, heard);
         }
-        finally { BodyshopApi.Purchased -= bought; BodyshopApi.MenuChanged -= menu; }
+        finally { BodyshopApi.Purchased -= bought; BodyshopApi.Purchased -= bought2; BodyshopApi.MenuChanged -= menu; BodyshopApi.MenuChanged -= menu2; }
     }
 
     [Fact]
@@ -176,8 +182,11 @@ public sealed class WorldTests : GameTest
             // Away from the world a new bay is not marked; back in it, it is.
             BodyshopApi.AddBay(TowYard.Garage, new BodyshopBay { Id = "away", Center = new Vector3(-10f, 1.5f, -35f), Marked = true });
             Assert.Empty(Named("MarcosBodyshop_BayLine_away"));
+            GameFixture.Log.Clear();
             Do("host", "scene Main");
             Assert.Equal(4, Named("MarcosBodyshop_BayLine_away").Count);
+            // Marked on world load, and again when the tow yard adds its lot.
+            Assert.Equal(2, GameFixture.Log.Count(l => l.Contains("[Bay] 2 bay(s) marked on the ground.")));
         }
         finally { BodyshopApi.Garage(TowYard.Garage).Bays.RemoveAll(b => b.Id == "away"); }
         Assert.Single(Named("bodyshop_radio"));

@@ -74,18 +74,19 @@ public static class BodyshopApi
     {
         // With no subscribers there is nothing to call.
         if (Purchased == null) return;
-        // A failing handler is logged and never stops the purchase; later subscribers in the same
-        // invocation list are skipped.
-        try { Purchased(v, category, entry); }
-        catch (System.Exception e) { Core.Log.Error($"[Api] a {nameof(Purchased)} handler failed: {e}"); }
+        // A failing handler is logged and never stops the purchase or the subscribers after it.
+        foreach (System.Action<LandVehicle, string, string> h in Purchased.GetInvocationList())
+            try { h(v, category, entry); }
+            catch (System.Exception e) { Core.Log.Error($"[Api] a {nameof(Purchased)} handler failed: {e}"); }
     }
 
     internal static void RaiseMenu(LandVehicle v, bool open)
     {
         if (MenuChanged == null) return;
         // The same rule as RaisePurchased: a handler fault is logged, not thrown.
-        try { MenuChanged(v, open); }
-        catch (System.Exception e) { Core.Log.Error($"[Api] a {nameof(MenuChanged)} handler failed: {e}"); }
+        foreach (System.Action<LandVehicle, bool> h in MenuChanged.GetInvocationList())
+            try { h(v, open); }
+            catch (System.Exception e) { Core.Log.Error($"[Api] a {nameof(MenuChanged)} handler failed: {e}"); }
     }
     #endregion
 }
