@@ -86,6 +86,7 @@ public sealed class WorldTests : GameTest
         var psi = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Example.dll")}\" \"{folder}\"")
         { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
         psi.Environment.Remove("LC_ALL");
+        psi.Environment.Remove("LC_MESSAGES");
         psi.Environment["LANG"] = "de_DE.UTF-8";
         using var p = Process.Start(psi);
         p.StandardInput.Write("talk\napi vehiclein towyard\nplayer add p2 Bob\nnet MRCO|req.open|marco|p2|1\nchoose Motz meine Karre auf\n"
