@@ -49,6 +49,14 @@ public sealed class BuyTests : GameTest
         var spray = Index(seen, "sound: spray three times");
         var cash = seen.FindLastIndex(l => l == "sound: cash");
         Assert.True(fadeOut >= 0 && fadeOut < spray && spray < cash && cash < Index(seen, "fade: in"));
+
+        // A factory colour bought over the paint job replaces it; grip tyres and a xenon colour are bought as parts.
+        Assert.Contains("page: flash White installed. -$120", Do("shop.buy paint/factory_white"));
+        Assert.Null(ChassisApi.GetTuning(World.Car, "paint"));
+        Assert.Equal("Already installed.", Answer(Do("shop.buy paint/factory_white")));
+        Assert.Contains("page: flash Grip Tyres installed. -$950", Do("shop.buy tyres/bodyshop_tyres_grip"));
+        Assert.Contains("page: flash Blue installed. -$375", Do("shop.buy looks/xenon_blue"));
+        Assert.Equal("3D7BFF", ChassisApi.GetTuning(World.Car, "xenon"));
     }
 
     [Fact]

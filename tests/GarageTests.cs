@@ -140,7 +140,6 @@ public sealed class GarageTests : GameTest
             Assert.Contains("page: unmounted marcosbodyshop", seen);
             Assert.False(BodyshopApi.IsOpen);
             Assert.True(Logged("[Menu] closed (scene 'Menu' loaded)."));
-            Assert.Equal((null, false), Menu.Last());
 
             Do("scene Main");
             Open();
@@ -149,9 +148,9 @@ public sealed class GarageTests : GameTest
             foreach (var line in new[] { "page: unmounted marcosbodyshop", "camera: back", "net: to clients MRCO|lock|marco|" })
                 Assert.Contains(line, seen);
             Assert.True(Logged("[Menu] closed (the vehicle is gone)."));
-            Assert.Equal((null, false), Menu.Last());
             Assert.Same(SceneState.Current.InGame, Top);
-            Assert.Equal(new[] { true, false, true, false, true, false }, Menu.Select(m => m.Open));
+            // A close for a car that is gone raises no MenuChanged.
+            Assert.Equal(new[] { true, false, true, true }, Menu.Select(m => m.Open));
         }
         finally { BodyshopApi.MenuChanged -= OnMenu; }
     }

@@ -131,7 +131,7 @@ internal static class PaintShop
                 Installed = x => x.OwnedColor == col && ChassisApi.GetTuning(x, "paint") == null,
                 Preview = x => PreviewFactory(x, col),
                 EndPreview = EndFactory,
-                Apply = x => { x.SendOwnedColor(col); return null; },
+                Apply = x => { ChassisApi.ClearPaint(x, false); x.SendOwnedColor(col); return null; },
             };
         }
     }

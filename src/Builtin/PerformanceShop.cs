@@ -32,6 +32,7 @@ internal static class PerformanceShop
     {
         // The extra stages are registered with Chassis before the categories, so AppliesTo finds
         // parts in these slots.
+        Stage("bodyshop_tyres_grip", "tyres",    "Grip Tyres",          950,  new TuningStats { Grip  = 1.15f });
         Stage("bodyshop_steering_1", "steering", "Quick Steering Rack", 750,  new TuningStats { Steer = 1.15f });
         Stage("bodyshop_steering_2", "steering", "Race Steering Rack",  1750, new TuningStats { Steer = 1.30f });
         Stage("bodyshop_weight_1",   "weight",   "Lightweight Panels",  1000, new TuningStats { Mass  = 0.90f });

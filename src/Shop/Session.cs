@@ -1354,8 +1354,8 @@ internal static class Session
 
         Core.Log.Msg($"[Menu] closed ({why}).");
 
-        // Raised for a vehicle that is gone too, handed on as null, so listeners hear of every close.
-        BodyshopApi.RaiseMenu(v != null ? v : null, false);
+        if (v != null)
+            BodyshopApi.RaiseMenu(v, false);
     }
 
     /// <summary>Leaves the menu before the scene and the UI it manages go away - and clears what was
