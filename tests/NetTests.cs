@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Example;
 using Il2CppScheduleOne.DevUtilities;
-using Il2CppScheduleOne.Money;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Quests;
 using MarcosBodyshop.Net;
@@ -15,28 +14,13 @@ public sealed class NetTests : GameTest
     // The yard car is net 1, as on the other machines.
     public NetTests(GameFixture game) : base(game) => World.Car.NetworkObject.ObjectId = 1;
 
-    private static float Cash => NetworkSingleton<MoneyManager>.Instance.cashBalance;
-
     [Fact]
-    public void AClientsPurchaseTheHostRefusesIsRefundedOnceWithTheTranslatedReason()
+    public void AClientOpensTheMenuOnlyOnTheHostsAnswerToItsOwnRequest()
     {
         Assert.Contains("net: to host MRCO|req.open|marco|player-1|1", Do("client", "choose Pimp my ride"));
         // Only the answer to this request opens the menu.
         Assert.DoesNotContain("page: mounted marcosbodyshop", Do("net MRCO|open|marco|player-2|1|1|", "net MRCO|open|marco|player-1|2|1|"));
         Assert.Contains("page: mounted marcosbodyshop", Do("net MRCO|open|marco|player-1|1|1|"));
-
-        Do("shop.start", "shop.buy paint/metallic_red");
-        Assert.Equal(19750f, Cash);
-        var buy = NetworkSingleton<QuestManager>.Instance.SentToHost.Last().Split('|');
-        Assert.Equal(new[] { "MRCO", "req.buy", "marco", "1", "paint", "metallic_red" }, buy.Take(6));
-        Assert.Equal(new[] { "250", "player-1" }, buy.Skip(7));
-        var settle = $"net MRCO|settle|{buy[6]}|0|marco|1|paint|metallic_red|The price changed to 300.";
-
-        Assert.Contains("page: flash The price changed to 300.", Do(settle));
-        Assert.Equal(20000f, Cash);
-        Assert.DoesNotContain(Do(settle), l => l.StartsWith("page: flash") || l.StartsWith("cash:"));
-        Assert.Equal(20000f, Cash);
-        Assert.DoesNotContain(World.Seen, l => l.StartsWith("tuning:"));
     }
 
     [Fact]

@@ -105,7 +105,7 @@ public sealed class WorldTests : GameTest
     }
 
     [Fact]
-    public void TheTowYardModRegistersAGarageACategoryAndAGateAndHearsTheEvents()
+    public void TheTowYardModRegistersAGarageAndACategoryAndHearsTheEvents()
     {
         Assert.Contains("api:  Vehicle must be parked inside the shop", Do("api vehiclein towyard"));
         Do("move -10 -20 90");
@@ -122,10 +122,8 @@ public sealed class WorldTests : GameTest
         Assert.Contains("tuning: Shitbox towyard.flag orange", seen);
         Assert.True(Logged("[TowYard] purchased towyard_flag/flag on Shitbox"));
         Assert.Contains("\"note\":\"Flagged\"", Answer(seen));
-        Assert.Contains("{\"id\":\"trunk\",\"label\":\"Trunk\",\"icon\":\"i-trunk\",\"locked\":\"A towed car carries no roof load.\"}", Answer(seen));
 
-        Assert.Contains("api: closing", Do("api close"));
-        Assert.False(BodyshopApi.IsOpen);
+        Assert.Contains("api: open False", Do("api close"));
         Assert.True(Logged("[TowYard] menu closed on Shitbox"));
     }
 

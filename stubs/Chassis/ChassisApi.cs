@@ -204,19 +204,6 @@ namespace Chassis.Api
             c.SecondPaint = second;
         }
 
-        // What the vehicle shows for a key now (a preview or the stored value), null when stock.
-        public static string Shown(LandVehicle v, string key) =>
-            Of(v).Shown.TryGetValue(key, out var s) && s.Length > 0 ? s : null;
-
-        // The key hints shown to a player in the vehicle, as "label [key]".
-        public static List<string> KeyHints(bool driver, LandVehicle v)
-        {
-            var ctx = new KeyHintContext { Driver = driver, Vehicle = v };
-            var list = new List<string>();
-            foreach (var h in Hints)
-                if (h.When(ctx)) list.Add(h.Label + " [" + h.Key() + "]");
-            return list;
-        }
     }
 
     // What a key hint's condition is asked about.

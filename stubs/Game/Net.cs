@@ -20,10 +20,7 @@ namespace Il2CppFishNet
         public int ObjectId = ++_next;
     }
 
-    public class NetworkConnection
-    {
-        public int ClientId;
-    }
+    public class NetworkConnection { }
 }
 
 namespace Il2CppScheduleOne.Quests

@@ -199,13 +199,8 @@ namespace Il2CppScheduleOne.Dialogue
     public class DialogueHandler : MonoBehaviour
     {
         public string Speaker = "npc";
-        public readonly List<string> Lines = new();   // host: everything said, in order
 
-        public void ShowWorldspaceDialogue_5s(string text)
-        {
-            Lines.Add(text);
-            EngineHost.Report(Speaker + ": " + text);
-        }
+        public void ShowWorldspaceDialogue_5s(string text) => EngineHost.Report(Speaker + ": " + text);
     }
 
     public class DialogueController : MonoBehaviour

@@ -16,30 +16,21 @@ namespace Il2CppScheduleOne.UI
 {
     public class NotificationsManager : Singleton<NotificationsManager>
     {
-        public readonly List<string> Notices = new();   // host: "title: text", in order
-
-        public void SendNotification(string title, string subtitle, Sprite icon, float duration, bool playSound)
-        {
-            Notices.Add(title + ": " + subtitle);
+        public void SendNotification(string title, string subtitle, Sprite icon, float duration, bool playSound) =>
             EngineHost.Report("notice: " + subtitle);
-        }
     }
 
     // The black screen: Open fades to black, Close fades back.
     public class BlackOverlay : Singleton<BlackOverlay>
     {
-        public bool IsOpen;
-
         public void Open(float fadeTime, Action onDone)
         {
-            IsOpen = true;
             EngineHost.Report("fade: out");
             onDone?.Invoke();
         }
 
         public void Close(float fadeTime, Action onDone)
         {
-            IsOpen = false;
             EngineHost.Report("fade: in");
             onDone?.Invoke();
         }
@@ -56,11 +47,9 @@ namespace Il2CppScheduleOne.UI
     {
         public Transform VehiclePosition;
         public Transform CameraPosition;
-        public LandVehicle OpenFor;   // host: the car the vanilla menu is open for, or null
 
         public void Open(LandVehicle v)
         {
-            OpenFor = v;
             if (VehiclePosition != null) v.AlignTo(VehiclePosition, EParkingAlignment.RearToKerb, true);
             EngineHost.Report("menu: repaint " + v.VehicleName);
         }

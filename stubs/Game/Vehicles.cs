@@ -29,7 +29,6 @@ namespace Il2CppScheduleOne.Vehicles
         public bool LocalPlayerIsDriver => DriverPlayer != null && DriverPlayer == Player.Local;
 
         public EVehicleColor OwnedColor = EVehicleColor.White;
-        public EVehicleColor DisplayedColor = EVehicleColor.White;   // the colour shown now
         public VehicleLights lights;
         public VehicleStorage Storage = new();
 
@@ -53,7 +52,6 @@ namespace Il2CppScheduleOne.Vehicles
 
         public void ApplyColor(EVehicleColor color)
         {
-            DisplayedColor = color;
             var lib = Colors.Instance;
             EngineHost.Report("paint: " + VehicleName + " " + (lib != null ? lib.GetColorName(color) : color.ToString()));
         }

@@ -1,6 +1,6 @@
 // Stand-in for the Sideload mod (not the real one): pages (surfaces) mounted from an embedded resource.
 // Nothing is rendered: the host plays the page through SurfaceHandle.Call, and every event the mod emits
-// to the page is kept and reported as "page: <event> <data>".
+// to the page is reported as "page: <event> <data>".
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -44,7 +44,7 @@ namespace Sideload.Api
                 return null;
             }
             Unmount(id);
-            var h = new SurfaceHandle { Id = id, Page = page, Height = height, Html = html };
+            var h = new SurfaceHandle { Id = id };
             Mounted[id] = h;
             EngineHost.Report("page: mounted " + id);
             return h;
@@ -67,13 +67,8 @@ namespace Sideload.Api
     {
         readonly Dictionary<string, Func<string, string>> _calls = new();
 
-        // Host side: what was mounted, and the events the mod sent to the page, in order.
         public string Id { get; internal set; }
-        public RectTransform Page { get; internal set; }
-        public float Height { get; internal set; }
-        public string Html { get; internal set; }
         public bool Mounted { get; internal set; } = true;
-        public List<(string Event, string Data)> Events { get; } = new();
 
         // What the page's sideload.call(name, arg) reaches.
         public SurfaceHandle OnCall(string name, Func<string, string> handler)
@@ -86,7 +81,6 @@ namespace Sideload.Api
         public void Emit(string name, string data)
         {
             if (!Mounted) return;
-            Events.Add((name, data));
             EngineHost.Report("page: " + name + (string.IsNullOrEmpty(data) ? "" : " " + data));
         }
 

@@ -1,5 +1,5 @@
 // Stand-in only (no such class in the engine): the host's handle on the UnityEngine stand-in - frames, keys,
-// the world's shaders, a reset for tests, and the lines a player would see or hear.
+// the world's shaders, and the lines a player would see or hear.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -15,7 +15,6 @@ namespace UnityEngine
         public static void Report(string line) => Seen?.Invoke(line);
 
         internal static readonly HashSet<KeyCode> HeldCodes = new();
-        internal static readonly HashSet<Key> Held = new();
         internal static readonly HashSet<Key> PressedThisFrame = new();
         private static readonly HashSet<Key> _pending = new();
 
@@ -36,8 +35,6 @@ namespace UnityEngine
         }
 
         public static void Press(Key key) => _pending.Add(key);
-        public static void Hold(Key key) { if (Held.Add(key)) _pending.Add(key); }
-        public static void Release(Key key) => Held.Remove(key);
         public static void Hold(KeyCode key) => HeldCodes.Add(key);
         public static void Release(KeyCode key) => HeldCodes.Remove(key);
 
@@ -48,19 +45,6 @@ namespace UnityEngine
         public static void UnloadScene()
         {
             foreach (var g in GameObject.Roots.ToArray()) if (!g.KeepOnLoad) Object.Destroy(g);
-        }
-
-        public static void Reset()
-        {
-            foreach (var o in Object.Live.ToArray()) o.Dead = true;
-            Object.Live.Clear();
-            Shader.World.Clear();
-            Camera.main = null;
-            Time.frameCount = 0;
-            Time.time = Time.deltaTime = Time.unscaledTime = Time.unscaledDeltaTime = 0f;
-            HeldCodes.Clear(); Held.Clear(); PressedThisFrame.Clear(); _pending.Clear();
-            Screen.width = 1920; Screen.height = 1080;
-            Random.Rng = new System.Random(0);
         }
     }
 }

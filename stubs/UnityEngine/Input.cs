@@ -43,7 +43,6 @@ namespace UnityEngine.InputSystem.Controls
     {
         internal KeyControl(Key key) { keyCode = key; }
         public Key keyCode { get; }
-        public bool isPressed => EngineHost.Held.Contains(keyCode);
         public bool wasPressedThisFrame => EngineHost.PressedThisFrame.Contains(keyCode);
     }
 }

@@ -29,9 +29,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         private readonly T[] _items;
         public Il2CppArrayBase(T[] items) { _items = items ?? Array.Empty<T>(); }
 
-        public int Length => _items.Length;
-        public T this[int i] { get => _items[i]; set => _items[i] = value; }
-
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)_items).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
 

@@ -36,7 +36,6 @@ namespace UnityEngine
             return an || bn ? an && bn : ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !(o is null) && !o.Dead;
         public override bool Equals(object o) => o is Object u ? this == u : o is null && Dead;
         public override int GetHashCode() => Pointer.GetHashCode();
         public override string ToString() => $"{name} ({GetType().Name})";

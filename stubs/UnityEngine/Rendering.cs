@@ -121,12 +121,10 @@ namespace UnityEngine
 
         public Color GetColor(string p) => _colors.TryGetValue(p, out var c) ? c : HasProperty(p) ? Color.white : default;
         public void SetColor(string p, Color c) => _colors[p] = c;
-        public float GetFloat(string p) => _floats.TryGetValue(p, out var f) ? f : 0f;
         public void SetFloat(string p, float f) => _floats[p] = f;
         public Texture GetTexture(string p) => _textures.TryGetValue(p, out var t) ? t : null;
         public void SetTexture(string p, Texture t) => _textures[p] = t;
         public void EnableKeyword(string k) => _keywords.Add(k);
-        public bool IsKeywordEnabled(string k) => _keywords.Contains(k);
         public void SetOverrideTag(string tag, string value) => _tags[tag] = value;
 
         private static Material _default;
