@@ -3,7 +3,7 @@
 // to the page is reported as "page: <event> <data>".
 using System;
 using System.Collections.Generic;
-using System.IO;
+using System.Linq;
 using System.Reflection;
 using MelonLoader;
 using UnityEngine;
@@ -24,21 +24,12 @@ namespace Sideload.Api
         // Host-settable: false stands for a Sideload without surfaces.
         public static bool Available { get; set; } = true;
 
-        // Mounts the page text of the embedded resource `bundle` (from any loaded assembly) on `page`;
+        // Mounts the page of the embedded resource `bundle` (from any loaded assembly) on `page`;
         // null, and a log line, when no assembly holds it.
         public static SurfaceHandle Mount(RectTransform page, string id, string bundle, float height, object options)
         {
-            string html = null;
-            foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
-            {
-                if (asm.IsDynamic) continue;
-                using var s = asm.GetManifestResourceStream(bundle);
-                if (s == null) continue;
-                using var r = new StreamReader(s);
-                html = r.ReadToEnd();
-                break;
-            }
-            if (html == null)
+            // The page text is not read: nothing here renders it.
+            if (!AppDomain.CurrentDomain.GetAssemblies().Any(a => !a.IsDynamic && a.GetManifestResourceInfo(bundle) != null))
             {
                 MelonLogger.Error("surface '" + id + "': no embedded resource '" + bundle + "' in any loaded assembly.");
                 return null;
