@@ -85,11 +85,12 @@ internal static class Cutaway
         foreach (var kv in _faded)
         {
             var f = kv.Value;
-            // A renderer destroyed in the meantime has nothing to put back; its entry is only
-            // dropped.
-            if (f.R == null) { _done.Add(kv.Key); continue; }
+            // A renderer destroyed in the meantime has nothing to put back; only its copies are
+            // destroyed and its entry dropped.
+            if (f.R == null) { Restore(f); _done.Add(kv.Key); continue; }
             var target = f.Out ? Ghost : 1f;
-            if (Mathf.Approximately(f.Alpha, target)) continue;
+            // An entry already solid when it stops blocking still goes on, to be restored below.
+            if (f.Out && Mathf.Approximately(f.Alpha, target)) continue;
             f.Alpha = Mathf.MoveTowards(f.Alpha, target, step);
             // The original materials come back only once the object is fully solid; until then the
             // copies carry the fade.
@@ -107,7 +108,7 @@ internal static class Cutaway
         // rest are still restored.
         var n = 0;
         foreach (var f in _faded.Values)
-            try { if (f.R != null) { Restore(f); n++; } }
+            try { Restore(f); if (f.R != null) n++; }
             catch (Exception ex) { Core.Log.Warning($"[Menu] putting a faded object back failed: {ex.Message}"); }
         _faded.Clear();
         if (n > 0) Core.Log.Msg($"[Menu] {n} faded object(s) back in view.");
@@ -364,11 +365,13 @@ internal static class Cutaway
 
     private static void Restore(Faded f)
     {
-        if (f.R == null) return;
         // The renderer gets its own materials back before the copies are destroyed, so it never
-        // points at a destroyed material.
-        f.R.sharedMaterials = f.Original;
-        f.R.shadowCastingMode = f.Shadows;
+        // points at a destroyed material; a destroyed renderer only has its copies destroyed.
+        if (f.R != null)
+        {
+            f.R.sharedMaterials = f.Original;
+            f.R.shadowCastingMode = f.Shadows;
+        }
         if (f.Mine != null)
             foreach (var m in f.Mine) if (m != null) UnityEngine.Object.Destroy(m);
     }

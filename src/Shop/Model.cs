@@ -123,8 +123,9 @@ namespace MarcosBodyshop.Shop
                 if (e.Stats != null)
                 {
                     // An entry that is itself fitted combines back to the current stats, so its
-                    // now and then bars match.
-                    float[] then = Prices.Bars(TuningStats.Combine(without, e.Stats));
+                    // now and then bars match; a fitted toggle is already in them and is not stacked.
+                    float[] then = e.Toggle && Prices.Installed(e, v) ? nowBars
+                        : Prices.Bars(TuningStats.Combine(without, e.Stats));
                     j.Key("now").Open('[');
                     foreach (float n in nowBars) j.Val(n);
                     j.Close(']');

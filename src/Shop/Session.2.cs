@@ -77,7 +77,7 @@ namespace MarcosBodyshop.Shop
         internal static LandVehicle Vehicle => _open ? _vehicle : null;
 
         /// <summary>The garage the menu is open at, or nothing when the menu is shut.</summary>
-        internal static string Garage => _garage;
+        internal static string Garage => _open ? _garage : null;
 
         /// <summary>A key as pressed on the keyboard (up, down, enter, back), handed to the page.</summary>
         internal static void Key(string key)
@@ -165,7 +165,8 @@ namespace MarcosBodyshop.Shop
             // Realtime wait: the fade and the open happen even when the game's time scale is zero.
             yield return new WaitForSecondsRealtime(0.4f);
             try { OpenNow(garage, bay, v, vehicleId); }
-            catch (Exception ex) { Core.Log.Error("[Menu] opening garage '" + garage + "' failed: " + ex); Close("the menu failed to open"); }
+            // Close tells the host nothing for a menu that never opened, so the grant is handed back here.
+            catch (Exception ex) { Core.Log.Error("[Menu] opening garage '" + garage + "' failed: " + ex); Close("the menu failed to open"); ShopNet.ToHost("req.close", garage, ShopNet.MyCode()); }
             _opening = false;
             Effects.FadeIn(0.3f);
         }
@@ -782,8 +783,8 @@ namespace MarcosBodyshop.Shop
 
             _vehicle = null; _bay = null;
 
-            // Only an open menu holds the bay on the host, so req.close and the menu event are
-            // sent only for one.
+            // req.close and the menu event are sent only for an open menu; OpenRoutine hands back
+            // the bay of one that failed to open.
             if (!wasOpen) return;
             if (garage != null) ShopNet.ToHost("req.close", garage, ShopNet.MyCode()); // the host frees the bay
             Core.Log.Msg("[Menu] closed (" + why + ").");
