@@ -153,14 +153,20 @@ internal static class PaintShop
         // overwrite the factory colour.
         if (ChassisApi.GetTuning(v, "paint") != null)
             ChassisApi.PreviewTuning(v, "paint", "");
-        // The vehicle may be destroyed during those two frames, hence the null check.
-        Later.Frames(2, () => { if (v != null) v.ApplyColor(col); });
+        // The vehicle may be destroyed during those two frames, hence the null check; a preview
+        // ended or replaced in the meantime keeps its colour off.
+        var n = ++_factoryPreview;
+        Later.Frames(2, () => { if (v != null && n == _factoryPreview) v.ApplyColor(col); });
     }
+
+    /// <summary>Counts factory previews and their ends, so a late colour knows it is stale.</summary>
+    private static int _factoryPreview;
 
     private static void EndFactory(LandVehicle v)
     {
         // Ends Chassis' preview first, then puts back the owned colour, which the preview had only
         // shown and not bought.
+        _factoryPreview++;
         ChassisApi.EndPreview(v, "paint");
         v.ApplyOwnedColor();
     }
