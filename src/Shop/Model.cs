@@ -108,8 +108,9 @@ namespace MarcosBodyshop.Shop
             j.Key("items").Open('[');
             foreach (BodyshopEntry e in all)
             {
+                bool installed = Prices.Installed(e, v);
                 j.Open('{').Prop("id", e.Id).Prop("label", e.Label ?? e.Id)
-                 .Prop("price", Prices.Of(e, v)).Prop("installed", Prices.Installed(e, v))
+                 .Prop("price", Prices.Of(e, v)).Prop("installed", installed)
                  .Prop("toggle", e.Toggle);
                 // Only unlock-once entries send this flag, so the page can tell "paid" apart from
                 // "not an unlock entry".
@@ -124,7 +125,7 @@ namespace MarcosBodyshop.Shop
                 {
                     // An entry that is itself fitted combines back to the current stats, so its
                     // now and then bars match; a fitted toggle is already in them and is not stacked.
-                    float[] then = e.Toggle && Prices.Installed(e, v) ? nowBars
+                    float[] then = e.Toggle && installed ? nowBars
                         : Prices.Bars(TuningStats.Combine(without, e.Stats));
                     j.Key("now").Open('[');
                     foreach (float n in nowBars) j.Val(n);
