@@ -6,7 +6,6 @@ using WelteNia;
 using WelteNia.Localization;
 using Il2CppScheduleOne;
 using Il2CppScheduleOne.DevUtilities;
-using S1U = Il2CppScheduleOne.UI;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
@@ -87,7 +86,7 @@ internal static class Session
     /// <summary>
     /// Null whenever the menu is closed, whatever _vehicle still holds.
     /// </summary>
-    internal static Il2CppScheduleOne.Vehicles.LandVehicle Vehicle => _open ? _vehicle : null;
+    internal static LandVehicle Vehicle => _open ? _vehicle : null;
 
     internal static string Garage => _garage;
 
@@ -196,23 +195,23 @@ internal static class Session
         }
 
         var v = ShopNet.VehicleById(vehicleId);
-        var bay = Registry.VehicleIn(garage, out var now, out var found);
+        var now = Registry.VehicleIn(garage, out var why, out var bay);
 
         // Time has passed since the request. The bay must still hold the very vehicle that was
         // granted, or the grant is handed back with req.close so the host does not keep the bay
         // reserved.
-        if (v == null || bay == null || ShopNet.IdOf(bay) != vehicleId)
+        if (v == null || now == null || ShopNet.IdOf(now) != vehicleId)
         {
-            Core.Log.Warning($"[Menu] garage '{garage}' granted, but the vehicle left the bay ({now ?? "another vehicle is there"}) - not opened.");
+            Core.Log.Warning($"[Menu] garage '{garage}' granted, but the vehicle left the bay ({why ?? "another vehicle is there"}) - not opened.");
 
             ShopNet.ToHost("req.close", garage, ShopNet.MyCode());
 
-            Hud.Notify(now ?? L10n.T("The vehicle moved."));
+            Hud.Notify(why ?? L10n.T("The vehicle moved."));
 
             return;
         }
 
-        MelonCoroutines.Start(OpenRoutine(garage, found, v, vehicleId));
+        MelonCoroutines.Start(OpenRoutine(garage, bay, v, vehicleId));
     }
 
     private static System.Collections.IEnumerator OpenRoutine(
@@ -284,11 +283,11 @@ internal static class Session
         // The bay may park the vehicle in its place before the menu looks at it.
         if (bay.ParkAt != null)
         {
-            Transform b = null;
+            Transform park = null;
 
             try
             {
-                b = bay.ParkAt(v);
+                park = bay.ParkAt(v);
             }
             catch (Exception ex)
             {
@@ -297,8 +296,8 @@ internal static class Session
 
             // Aligning happens before the first camera shot, so the shot is built around the
             // parked position.
-            if (b != null)
-                v.AlignTo(b, EParkingAlignment.RearToKerb, true);
+            if (park != null)
+                v.AlignTo(park, EParkingAlignment.RearToKerb, true);
         }
 
         _stateObject = new GameObject("MarcosBodyshop_State");
@@ -336,9 +335,9 @@ internal static class Session
         cv.renderMode = RenderMode.ScreenSpaceOverlay;
         cv.sortingOrder = SortingOrder;
 
-        var r = _canvas.AddComponent<CanvasScaler>();
+        var scaler = _canvas.AddComponent<CanvasScaler>();
 
-        r.uiScaleMode = CanvasScaler.ScaleMode.ConstantPixelSize;
+        scaler.uiScaleMode = CanvasScaler.ScaleMode.ConstantPixelSize;
         _canvas.AddComponent<GraphicRaycaster>();
 
         var page = new GameObject("page").AddComponent<RectTransform>();
@@ -611,7 +610,7 @@ internal static class Session
         if (_busy)
             return L10n.T("One moment.");
 
-        Split(arg, out var cat, out var agr);
+        Split(arg, out var cat, out var entry);
 
         var c = Registry.Category(cat);
 
@@ -625,7 +624,7 @@ internal static class Session
         if (state != null)
             return state.Length == 0 ? L10n.T("Not available.") : state;
 
-        var e = Registry.Entry(c, _vehicle, agr);
+        var e = Registry.Entry(c, _vehicle, entry);
 
         if (e == null)
             return L10n.T("Not available.");
@@ -826,7 +825,7 @@ internal static class Session
     /// Given back as it came whenever that check cannot be done.
     /// </summary>
     internal static CameraShot FreeView(
-        Il2CppScheduleOne.Vehicles.LandVehicle v,
+        LandVehicle v,
         CameraShot s,
         CameraShot? fallback = null
     )
@@ -857,11 +856,11 @@ internal static class Session
             // Both sides are blocked. The side with more room is taken and the eye moved in along its
             // line to stop short of the wall; the view is widened to match, so the subject stays the
             // size it was drawn at.
-            var nearest = free > direct;
-            // The side whose ray ran free further is taken, whatever its variable is called;
+            var mirroredFreer = free > direct;
+            // The side whose ray ran free further is taken;
             // before is that free run less WallGap.
-            var aim = nearest ? mirrored : s;
-            var before = (nearest ? free : direct) - WallGap;
+            var aim = mirroredFreer ? mirrored : s;
+            var before = (mirroredFreer ? free : direct) - WallGap;
 
             var offset = aim.Eye - aim.Target;
             var length = offset.magnitude;
@@ -912,7 +911,7 @@ internal static class Session
     /// Metres from a point, in the direction of another, until the ray leaves the vehicle's box.
     /// Zero when the two points coincide.
     /// </summary>
-    private static float BoxExit(Il2CppScheduleOne.Vehicles.LandVehicle v, Vector3 from, Vector3 to)
+    private static float BoxExit(LandVehicle v, Vector3 from, Vector3 to)
     {
         var t = v.transform;
         var box = LocalBox(v);
@@ -949,7 +948,7 @@ internal static class Session
     /// Colliders along the ray between two points, excluding the vehicle being judged and the player.
     /// <paramref name="free"/> is how far the ray was free; <paramref name="by"/> names the nearest blocker.
     /// </summary>
-    private static bool Blocked(Il2CppScheduleOne.Vehicles.LandVehicle v, Vector3 from, Vector3 to, out float free, out string by)
+    private static bool Blocked(LandVehicle v, Vector3 from, Vector3 to, out float free, out string by)
     {
         var d = to - from;
         var len = d.magnitude;
@@ -961,7 +960,7 @@ internal static class Session
         if (len < 0.01f)
             return false;
 
-        var player = Il2CppScheduleOne.PlayerScripts.Player.Local != null ? Il2CppScheduleOne.PlayerScripts.Player.Local.transform : null;
+        var player = Player.Local != null ? Player.Local.transform : null;
         var box = LocalBox(v);
 
         // Every layer is asked, triggers left out; the nearest hit wins.
@@ -1008,7 +1007,7 @@ internal static class Session
     /// A three-quarter view across the bay from above, looking back at the vehicle: what a spot with no
     /// camera of its own shows.
     /// </summary>
-    internal static CameraShot DefaultShot(Il2CppScheduleOne.Vehicles.LandVehicle v)
+    internal static CameraShot DefaultShot(LandVehicle v)
     {
         var b = LocalBox(v);
 
@@ -1016,15 +1015,15 @@ internal static class Session
         var r = Mathf.Max(b.extents.x, b.extents.z);
 
         // Near the vehicle and above it, so little of the garage stands between eye and vehicle.
-        var offset = b.center + new Vector3(-r * 1.2f, b.extents.y * 0.8f + 0.6f, r * 1.6f);
+        var eyeLocal = b.center + new Vector3(-r * 1.2f, b.extents.y * 0.8f + 0.6f, r * 1.6f);
 
-        return CameraShot.Around(v, offset, b.center, 60f);
+        return CameraShot.Around(v, eyeLocal, b.center, 60f);
     }
 
     /// <summary>
     /// The vehicle's box from <see cref="LocalBox"/>, put into world space.
     /// </summary>
-    internal static Bounds Bounds(Il2CppScheduleOne.Vehicles.LandVehicle v)
+    internal static Bounds Bounds(LandVehicle v)
     {
         var box = LocalBox(v);
         var t = v.transform;
@@ -1041,7 +1040,7 @@ internal static class Session
     /// by its own box, a mesh collider by its mesh's box, any other by its world bounds. A vehicle with
     /// no collider at all falls back to its opaque renderers, and to a two-metre box when it has none.
     /// </summary>
-    internal static Bounds LocalBox(Il2CppScheduleOne.Vehicles.LandVehicle v)
+    internal static Bounds LocalBox(LandVehicle v)
     {
         var t = v.transform;
         var box = new Box();
@@ -1275,11 +1274,11 @@ internal static class Session
         // Safe to call when the menu never opened: cleanup runs, but the host and listeners are
         // told only if it was open. Vehicle and garage are kept first because they are cleared
         // below.
-        var was = _open;
+        var wasOpen = _open;
         var v = _vehicle;
         var g = _garage;
 
-        if (was)
+        if (wasOpen)
         {
             LeaveCategory();
 
@@ -1313,7 +1312,7 @@ internal static class Session
         var cam = PlayerSingleton<PlayerCamera>.Instance;
 
         // The camera override was only set once the menu opened, so it is only released then.
-        if (cam != null && was)
+        if (cam != null && wasOpen)
         {
             try
             {
@@ -1346,7 +1345,7 @@ internal static class Session
         _vehicle = null;
         _bay = null;
 
-        if (!was)
+        if (!wasOpen)
             return;
 
         if (g != null)
