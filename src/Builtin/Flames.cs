@@ -283,8 +283,7 @@ namespace MarcosBodyshop.Builtin
                 tris[i * 6 + 0] = i; tris[i * 6 + 1] = 16; tris[i * 6 + 2] = n;   // side
                 tris[i * 6 + 3] = n; tris[i * 6 + 4] = 17; tris[i * 6 + 5] = i;   // disc
             }
-            var mesh = new Mesh { name = "bodyshop_flame_cone" };
-            _cone = mesh;
+            _cone = new Mesh { name = "bodyshop_flame_cone" };
             _cone.vertices = verts;
             _cone.colors = colours;
             _cone.triangles = tris;

@@ -119,20 +119,20 @@ internal static class Nitro
         }
         if (id < 0) { NitroBar.Hide(); return; }     // no car with a nitro tank: back to stamina
 
-        float dt = UnityEngine.Time.deltaTime;
-        bool forced = UnityEngine.Time.time < ForceUntil;
+        float dt = Time.deltaTime;
+        bool forced = Time.time < ForceUntil;
         // The non-short-circuit | lets ForceUntil burn while typing, in a session, or off the key
         // and throttle. It still needs nitro in the tank.
         bool wantOn =
             (!GameInput.IsTyping && !Session.IsOpen &&
-             UnityEngine.Input.GetKey(Prefs.NitroKey) &&
+             Input.GetKey(Prefs.NitroKey) &&
              GameInput.VehicleDriveAxis > 0.01f) | forced;
-        float burnt = Tank(id);
-        bool burn = wantOn && burnt > 0f;            // no nitro left: no force, no boost
+        float tank = Tank(id);
+        bool burn = wantOn && tank > 0f;             // no nitro left: no force, no boost
         if (burn)
         {
             // A full tank drains in NitroSeconds of burning: with 4 s, each second takes 0.25.
-            burnt = UnityEngine.Mathf.Max(0f, burnt - dt / Prefs.NitroSeconds);
+            tank = Mathf.Max(0f, tank - dt / Prefs.NitroSeconds);
             _sinceNitro = 0f;
         }
         else
@@ -141,10 +141,10 @@ internal static class Nitro
             _sinceNitro = wantOn ? 0f : _sinceNitro + dt;
             // Refills only after RechargeDelay seconds without burning, then goes from empty to
             // full in NitroRecharge seconds. Any burn restarts the wait.
-            if (_sinceNitro >= RechargeDelay && burnt < 1f)
-                burnt = UnityEngine.Mathf.Min(1f, burnt + dt / Prefs.NitroRecharge);
+            if (_sinceNitro >= RechargeDelay && tank < 1f)
+                tank = Mathf.Min(1f, tank + dt / Prefs.NitroRecharge);
         }
-        _tank[id] = burnt;
+        _tank[id] = tank;
         // Only a change is sent, so the host gets one message per burn start or stop, not one per
         // frame.
         if (burn != _on)
@@ -153,12 +153,12 @@ internal static class Nitro
             if (burn) _boostSteps = 0;         // ThrottlePatch counts the steps of this burn
             Send(id, burn);
             // On an off, _boostSteps still holds the count of the burn that just ended.
-            Core.Log.Msg($"[Nitro] net {id} nitro {(burn ? "on" : "off")}, tank {Pct(burnt)}{(!burn && burnt <= 0f ? " (empty)" : "")}{(burn ? "" : $", boosted {_boostSteps} physics steps")}.");
+            Core.Log.Msg($"[Nitro] net {id} nitro {(burn ? "on" : "off")}, tank {Pct(tank)}{(!burn && tank <= 0f ? " (empty)" : "")}{(burn ? "" : $", boosted {_boostSteps} physics steps")}.");
         }
         // After the burn ends the factor eases back to 1, and ThrottlePatch keeps boosting until
         // it is within 0.001 of 1.
-        _factor = UnityEngine.Mathf.MoveTowards(_factor, _on ? Prefs.NitroBoost : 1f, dt * FactorRate);
-        NitroBar.Show(burnt);
+        _factor = Mathf.MoveTowards(_factor, _on ? Prefs.NitroBoost : 1f, dt * FactorRate);
+        NitroBar.Show(tank);
     }
 
     private static void Send(int id, bool on) =>
@@ -191,7 +191,7 @@ internal static class Nitro
 
     private static string F(float v) => v.ToString("0.##", CultureInfo.InvariantCulture);
 
-    private static string Pct(float t) => UnityEngine.Mathf.RoundToInt(t * 100f) + "%";
+    private static string Pct(float t) => Mathf.RoundToInt(t * 100f) + "%";
 
     // ---- physics tap: the actual speed boost -------------------------------
     [HarmonyPatch(typeof(LandVehicle), "ApplyThrottle")]
@@ -204,7 +204,7 @@ internal static class Nitro
             // The patch runs for every LandVehicle, and with the factor at 1 the game's own torque
             // stands. Once _failed is set nothing here clears it, so the boost stays off for the
             // rest of the run.
-            if (_failed || _car < 0 || UnityEngine.Mathf.Abs(_factor - 1f) < 0.001f || !__instance.LocalPlayerIsDriver)
+            if (_failed || _car < 0 || Mathf.Abs(_factor - 1f) < 0.001f || !__instance.LocalPlayerIsDriver)
                 return;
             try
             {
@@ -215,7 +215,7 @@ internal static class Nitro
                 // Rolling backwards faster than 4 km/h gets no boost.
                 if (speed < -4f) return;
                 // the torque curve is read at a lower speed, so the car keeps pulling past its top speed
-                float curveSpeed = UnityEngine.Mathf.Abs(speed) / _factor;
+                float curveSpeed = Mathf.Abs(speed) / _factor;
                 // Overwrites the torque the game just set on each drive wheel. At 120 km/h and x2
                 // the curve is read at 60 km/h.
                 float torque = throttle * _factor * __instance.motorTorque.Evaluate(curveSpeed) * __instance.diffGearing / 2f;

@@ -21,14 +21,14 @@ internal static class NitroBar
     private static Color[] _fillColours;              // the game's tints, handed back on Hide
     private static StaminaBar _bar;
     private static bool _driving;
-    private static bool _missingLogged;
+    private static bool _gaveUp;
     private static float _changedAt;
     private static float _shown = -1f;           // the fill value written
 
     internal static void Reset()
     {
         _bar = null; _fills = null; _fillColours = null; _driving = false;
-        _missingLogged = false; _shown = -1f;
+        _gaveUp = false; _shown = -1f;
     }
 
     internal static void Show(float tank)
@@ -46,26 +46,26 @@ internal static class NitroBar
             }
             // Writes only on a real change, so a tank that holds still lets the bar fade. A tank
             // refilled to full vanishes 2 s later.
-            if (UnityEngine.Mathf.Abs(tank - _shown) > 0.0005f)
+            if (Mathf.Abs(tank - _shown) > 0.0005f)
             {
                 _shown = tank;
-                _changedAt = UnityEngine.Time.time;
+                _changedAt = Time.time;
                 foreach (var slider in bar.Sliders)
                     if (slider != null) slider.value = tank;
             }
-            float age = UnityEngine.Time.time - _changedAt;
+            float age = Time.time - _changedAt;
             // Full for 1.5 s after a change, then falls linearly to 0 over 0.5 s: at 1.75 s the
             // alpha is 0.5.
             bar.Group.alpha = age < ShowTime
                 ? 1f
-                : UnityEngine.Mathf.Clamp01(1f - (age - ShowTime) / FadeTime);
+                : Mathf.Clamp01(1f - (age - ShowTime) / FadeTime);
         }
         catch (System.Exception e)
         {
             Core.Log.Error($"[Nitro] showing the tank in the stamina bar failed - the bar is left alone: {e.Message}");
             _bar = null;                       // Bar() gives up from now on
             // Cleared only by Reset, which lets the next Show search again.
-            _missingLogged = true;
+            _gaveUp = true;
         }
     }
 
@@ -133,13 +133,13 @@ internal static class NitroBar
     private static StaminaBar Bar()
     {
         if (_bar != null) return _bar;
-        if (_missingLogged) return null;
+        if (_gaveUp) return null;
         // true includes inactive objects, so a bar that is hidden at search time is still found.
         _bar = Object.FindObjectOfType<StaminaBar>(true);
         if (_bar == null || _bar.Sliders == null || _bar.Group == null)
         {
             // A miss is not searched again every frame; only Reset allows a new search.
-            _missingLogged = true;             // logged once
+            _gaveUp = true;                    // logged once
             _bar = null;
             Core.Log.Warning("[Nitro] no stamina bar in the HUD - the nitro tank is not shown.");
         }
