@@ -228,12 +228,12 @@ namespace MarcosBodyshop.Builtin
             {
                 try
                 {
-                    string gone;
-                    LandVehicle v = Registry.VehicleIn("marco", out gone, out _);
+                    string reason;
+                    LandVehicle v = Registry.VehicleIn("marco", out reason, out _);
                     __result = v != null;
                     // The out text is what Marco says when the check fails; null is replaced
                     // because he would speak it.
-                    __0 = gone ?? string.Empty; // the text Marco shows when there is no vehicle
+                    __0 = reason ?? string.Empty; // the text Marco shows when there is no vehicle
                     // Returning false skips the vanilla check entirely; an exception falls back to
                     // it instead.
                     return false;

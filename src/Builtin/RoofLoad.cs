@@ -308,13 +308,13 @@ internal static class RoofLoad
 
         float step = 2f * e.z / steps;
         // These are the positions of the first and last flat ray. With a z extent of 2.4 m the
-        // step is 0.2 m; a run of 10 rays gives back - front = 1.8 m and a length of 1.62 m.
-        float front = c.z - e.z + step * runAt, back = c.z - e.z + step * (runAt + run - 1);
-        top = new Vector3(c.x, highest, (front + back) * 0.5f);
-        // At least 0.6 m, which also covers a run of one ray, where front equals back.
-        length = Mathf.Max(0.6f, (back - front) * 0.9f);
+        // step is 0.2 m; a run of 10 rays gives last - first = 1.8 m and a length of 1.62 m.
+        float first = c.z - e.z + step * runAt, last = c.z - e.z + step * (runAt + run - 1);
+        top = new Vector3(c.x, highest, (first + last) * 0.5f);
+        // At least 0.6 m, which also covers a run of one ray, where first equals last.
+        length = Mathf.Max(0.6f, (last - first) * 0.9f);
         Core.Log.Msg($"[Trunk] roof of {Trunk.Describe(v)}: top {highest:F2} m, flat " +
-                     $"{back - front:F2} m of {2f * e.z:F2} m, " +
+                     $"{last - first:F2} m of {2f * e.z:F2} m, " +
                      $"width {width:F2} m.");
     }
 
@@ -386,8 +386,8 @@ internal static class RoofLoad
     /// </summary>
     private static Vector3 Size(Prop p)
     {
-        Matrix4x4 toTrunk = Matrix4x4.TRS(Vector3.zero, p.Rot, p.Scale);
-        return Abs(toTrunk.MultiplyVector(p.Mesh.bounds.size));
+        Matrix4x4 toPiece = Matrix4x4.TRS(Vector3.zero, p.Rot, p.Scale);
+        return Abs(toPiece.MultiplyVector(p.Mesh.bounds.size));
     }
 
     #endregion
@@ -400,17 +400,17 @@ internal static class RoofLoad
     /// <summary>
     /// Two straps over the load, a quarter of its length ahead of and behind its middle.
     /// </summary>
-    private static void Straps(GameObject root, Vector3 top, float length, float over, float edge, float height)
+    private static void Straps(GameObject root, Vector3 top, float length, float halfSpan, float edge, float height)
     {
-        Strap(root, top + new Vector3(0f, 0f, length * 0.25f), over, edge, height, 0.05f);
-        Strap(root, top + new Vector3(0f, 0f, -length * 0.25f), over, edge, height, 0.05f);
+        Strap(root, top + new Vector3(0f, 0f, length * 0.25f), halfSpan, edge, height, 0.05f);
+        Strap(root, top + new Vector3(0f, 0f, -length * 0.25f), halfSpan, edge, height, 0.05f);
     }
 
     /// <summary>
     /// One blue band over a stack: a bar across its top and one down each side to below the roof. Built from
     /// plain cubes with a solid colour, so no texture path is involved.
     /// </summary>
-    private static void Strap(GameObject root, Vector3 at, float over, float edge, float height, float below)
+    private static void Strap(GameObject root, Vector3 at, float halfSpan, float edge, float height, float below)
     {
         Material mat = StrapMaterial();
         if (mat == null)
@@ -420,11 +420,11 @@ internal static class RoofLoad
 
         // 6 mm above the stack, so the bar does not sink into it. The side bars end 6 mm outside
         // edge and `below` under the base.
-        float across = at.y + height + 0.006f;
-        Bar(root, mat, new Vector3(at.x - over, across, at.z), new Vector3(at.x + over, across, at.z));
+        float barY = at.y + height + 0.006f;
+        Bar(root, mat, new Vector3(at.x - halfSpan, barY, at.z), new Vector3(at.x + halfSpan, barY, at.z));
         foreach (float side in new[] { -1f, 1f })
         {
-            Bar(root, mat, new Vector3(at.x + side * over, across, at.z),
+            Bar(root, mat, new Vector3(at.x + side * halfSpan, barY, at.z),
                 new Vector3(at.x + side * (edge + 0.006f), at.y - below, at.z));
         }
     }
@@ -466,8 +466,7 @@ internal static class RoofLoad
         }
 
         // Cached before the edits below. The textures are cleared so the flat colour shows.
-        Material mat = new(src.Materials[0]) { name = "Trunk_strap" }; // borrows its shader
-        _strap = mat;
+        _strap = new(src.Materials[0]) { name = "Trunk_strap" }; // borrows its shader
         foreach (string tex in new[] { "_BaseMap", "_MainTex", "_BumpMap", "_MetallicGlossMap", "_OcclusionMap" })
         {
             if (_strap.HasProperty(tex))
@@ -517,14 +516,14 @@ internal static class RoofLoad
             }
         }
 
-        Matrix4x4 toTrunk = Matrix4x4.TRS(Vector3.zero, p.Rot, p.Scale);
+        Matrix4x4 toPiece = Matrix4x4.TRS(Vector3.zero, p.Rot, p.Scale);
         Bounds b = p.Mesh.bounds;
         // Bounds in go's frame, taken from the eight corners of the mesh bounds after the prop's
         // rotation and scale. Fit scales and places against these, and parts are not included.
-        bounds = new Bounds(toTrunk.MultiplyPoint3x4(b.center), Vector3.zero);
+        bounds = new Bounds(toPiece.MultiplyPoint3x4(b.center), Vector3.zero);
         for (int i = 0; i < 8; i++)
         {
-            bounds.Encapsulate(toTrunk.MultiplyPoint3x4(b.center + Vector3.Scale(b.extents,
+            bounds.Encapsulate(toPiece.MultiplyPoint3x4(b.center + Vector3.Scale(b.extents,
                 new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
         }
 
