@@ -21,7 +21,7 @@ namespace MarcosBodyshop.Builtin
         /// <summary>
         /// The Chassis tuning key that holds the fitted horn's registered name.
         /// </summary>
-        private const string HornId = "horn";
+        private const string TuningKey = "horn";
 
         /// <summary>The sample rate of every embedded horn.</summary>
         private const int Rate = 22050;
@@ -78,7 +78,7 @@ namespace MarcosBodyshop.Builtin
                 {
                     // Null means no horn tuning. An id not found in All is a horn this shop did
                     // not register.
-                    string id = ChassisApi.GetTuning(v, HornId);
+                    string id = ChassisApi.GetTuning(v, TuningKey);
                     if (id == null) return L10n.T("Stock");
                     foreach (var s in All)
                         if (s.Registered == id) return L10n.T(s.Label);
@@ -98,10 +98,10 @@ namespace MarcosBodyshop.Builtin
             yield return new BodyshopEntry
             {
                 Id = "stock", Label = L10n.T("Stock"), Text = L10n.T("Back to stock. Free, no refund."), Price = 0,
-                Installed = x => Chassis.Api.ChassisApi.GetTuning(x, HornId) == null,
-                Preview = x => { Chassis.Api.ChassisApi.PreviewTuning(x, HornId, ""); PlayStock(x); },
-                EndPreview = x => Chassis.Api.ChassisApi.EndPreview(x, HornId),
-                Apply = x => Chassis.Api.ChassisApi.SetTuning(x, HornId, "")
+                Installed = x => ChassisApi.GetTuning(x, TuningKey) == null,
+                Preview = x => { ChassisApi.PreviewTuning(x, TuningKey, ""); PlayStock(x); },
+                EndPreview = x => ChassisApi.EndPreview(x, TuningKey),
+                Apply = x => ChassisApi.SetTuning(x, TuningKey, "")
                     ? null : "The garage could not do it.",
             };
 
@@ -114,11 +114,11 @@ namespace MarcosBodyshop.Builtin
                 yield return new BodyshopEntry
                 {
                     Id = name, Label = L10n.T(s.Label), Text = L10n.T("Hold G to honk."), Price = Prefs.Price("horn", 150),
-                    Installed = x => Chassis.Api.ChassisApi.GetTuning(x, HornId) is string h &&
+                    Installed = x => ChassisApi.GetTuning(x, TuningKey) is string h &&
                                      string.Equals(h, name, StringComparison.OrdinalIgnoreCase),
-                    Preview = x => { Chassis.Api.ChassisApi.PreviewTuning(x, HornId, name); Play(x, name); },
-                    EndPreview = x => Chassis.Api.ChassisApi.EndPreview(x, HornId),
-                    Apply = x => Chassis.Api.ChassisApi.SetTuning(x, HornId, name)
+                    Preview = x => { ChassisApi.PreviewTuning(x, TuningKey, name); Play(x, name); },
+                    EndPreview = x => ChassisApi.EndPreview(x, TuningKey),
+                    Apply = x => ChassisApi.SetTuning(x, TuningKey, name)
                         ? null : "The garage could not fit it.",
                 };
             }
@@ -134,7 +134,7 @@ namespace MarcosBodyshop.Builtin
             {
                 // Roughly at the horn's own height, a little forward of the bonnet - the
                 // same place a real horn sits, so the positional falloff sounds right.
-                Shop.Sounds.Horn(clip, v.transform.TransformPoint(new Vector3(0f, 0.6f, 1.8f)));
+                Sounds.Horn(clip, v.transform.TransformPoint(new Vector3(0f, 0.6f, 1.8f)));
                 Core.Log.Msg($"[Horn] preview of '{name}' played.");
             }
             catch (Exception e) { Core.Log.Warning($"[Horn] the preview of '{name}' could not play: {e.Message}"); }
@@ -146,10 +146,10 @@ namespace MarcosBodyshop.Builtin
         {
             try
             {
-                var clip = Chassis.Api.ChassisApi.HornClip(v, true);
+                var clip = ChassisApi.HornClip(v, true);
                 if (clip == null)
                 { Core.Log.Warning("[Horn] Chassis has no stock horn clip to play in the preview."); return; }
-                Shop.Sounds.Horn(clip, v.transform.TransformPoint(new Vector3(0f, 0.6f, 1.8f)));
+                Sounds.Horn(clip, v.transform.TransformPoint(new Vector3(0f, 0.6f, 1.8f)));
                 Core.Log.Msg("[Horn] preview of the stock horn played.");
             }
             catch (Exception e) { Core.Log.Warning($"[Horn] the preview of the stock horn could not play: {e.Message}"); }

@@ -23,12 +23,12 @@ internal static class PaintShop
     /// </summary>
     internal static void Register()
     {
-        Api.BodyshopApi.RegisterCategory(new BodyshopCategory
+        BodyshopApi.RegisterCategory(new BodyshopCategory
         {
             Id = "paint", Label = L10n.T("Paint"), Icon = "paint", Order = 100, Camera = Shots.Side,
             Note = NoteOf, Entries = Entries,
         });
-        Api.BodyshopApi.RegisterCategory(new BodyshopCategory
+        BodyshopApi.RegisterCategory(new BodyshopCategory
         {
             Id = "paint2", Label = L10n.T("Second Paint"), Icon = "paint", Order = 110,
             AppliesTo = ChassisApi.HasSecondPaint, Camera = Shots.Side,

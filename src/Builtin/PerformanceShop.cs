@@ -15,7 +15,7 @@ internal static class PerformanceShop
     /// The price also serves as the category order, so the slots list from cheapest to dearest.
     /// Nitro has no blurb and gets its key hint in its place.
     /// </summary>
-    private static readonly (string slot, string part, string model, int price, string blurb)[] Slots =
+    private static readonly (string slot, string part, string icon, int price, string blurb)[] Slots =
     {
         ("engine",       "Engine",       "engine", 300, "Engine upgrade."),
         ("brakes",       "Brakes",       "brakes", 400, "Brake upgrade."),
@@ -37,17 +37,17 @@ internal static class PerformanceShop
         Stage("bodyshop_steering_2", "steering", "Race Steering Rack",  1750, new TuningStats { Steer = 1.30f });
         Stage("bodyshop_weight_1",   "weight",   "Lightweight Panels",  1000, new TuningStats { Mass  = 0.90f });
         Stage("bodyshop_weight_2",   "weight",   "Carbon Body",         2500, new TuningStats { Mass  = 0.80f });
-        Builtin.Nitro.Register();
+        Nitro.Register();
 
         // The tuple is deconstructed into fresh locals on each pass, so every category's lambdas
         // keep their own slot.
-        foreach (var (slot, part, model, price, blurb) in Slots)
+        foreach (var (slot, part, icon, price, blurb) in Slots)
         {
             // Translated now, because the lazy delegate below runs every frame and would retranslate each time.
             var blurbT = blurb != null ? L10n.T(blurb) : null;
-            Api.BodyshopApi.RegisterCategory(new BodyshopCategory
+            BodyshopApi.RegisterCategory(new BodyshopCategory
             {
-                Id = slot, Label = L10n.T(part), Icon = model, Order = price,
+                Id = slot, Label = L10n.T(part), Icon = icon, Order = price,
                 Camera = slot == "engine" || slot == "turbo" ? Shots.Front
                        : slot == "transmission" || slot == "booster" ? Shots.Rear
                        : slot == "weight" ? Shots.Side : Shots.Wheel,
