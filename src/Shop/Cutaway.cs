@@ -123,9 +123,9 @@ internal static class Cutaway
         var seen = new HashSet<nint>();
         var cols = new HashSet<nint>();
         var car = v.transform;
-        var ex = Session.LocalBox(v);
-        var c = ex.center;
-        var h = ex.extents;
+        var box = Session.LocalBox(v);
+        var c = box.center;
+        var h = box.extents;
         // the grid follows the car that is there now: along and across it, and from the
         // bumper down under the wheels
         var xs = Steps(-0.8f * h.x, 0.8f * h.x);
@@ -210,7 +210,7 @@ internal static class Cutaway
 
     // A standing man is not an object either, so they are found by the registry and held to
     // their own volume
-    private static void People(Transform vehicle, Vector3 eye, List<Vector3> points, HashSet<nint> seen, System.Collections.Generic.List<Renderer> list)
+    private static void People(Transform vehicle, Vector3 eye, List<Vector3> points, HashSet<nint> seen, List<Renderer> list)
     {
         var regs = Il2CppScheduleOne.NPCs.NPCManager.NPCRegistry;
         if (regs == null) { Core.Log.Warning("[Menu] no NPC registry - people in front of the camera stay in view."); return; }
@@ -338,8 +338,8 @@ internal static class Cutaway
         // 3000 is Unity's Transparent queue.
         m.SetFloat("_Surface", 1f);                         // transparent
         m.SetFloat("_Blend", 0f);
-        m.SetFloat("_SrcBlend", (float)UnityEngine.Rendering.BlendMode.SrcAlpha);
-        m.SetFloat("_DstBlend", (float)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha);
+        m.SetFloat("_SrcBlend", (float)BlendMode.SrcAlpha);
+        m.SetFloat("_DstBlend", (float)BlendMode.OneMinusSrcAlpha);
         m.SetFloat("_ZWrite", 0f);
         m.SetOverrideTag("RenderType", "Transparent");
         m.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");

@@ -1,5 +1,4 @@
 using System;
-using UnityEngine;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.UI;
 
@@ -19,7 +18,7 @@ internal static class Hud
             var manager = Singleton<NotificationsManager>.Instance;
             if (manager == null) { Core.Log.Warning($"[Hud] no notification list - '{text}' not shown."); return; }
             // Shown for 5 seconds under the shop's name.
-            manager.SendNotification("Marco's Bodyshop", text, (Sprite)null, 5f, true);
+            manager.SendNotification("Marco's Bodyshop", text, null, 5f, true);
             Core.Log.Msg($"[Hud] notified: {text}");
         }
         catch (Exception ex) { Core.Log.Warning($"[Hud] the notification '{text}' failed: {ex.Message}"); }

@@ -79,13 +79,13 @@ namespace MarcosBodyshop.Shop
             // A null set of stats is read as all-neutral factors.
             s = s ?? new TuningStats();
             // Handling: grip, scaled by the suspension and the steering.
-            float set = s.Grip * Mathf.Sqrt(Mathf.Max(0.01f, s.Spring * s.Damper))
+            float handling = s.Grip * Mathf.Sqrt(Mathf.Max(0.01f, s.Spring * s.Damper))
                                * Mathf.Sqrt(Mathf.Max(0.01f, s.Steer));
             // The 0.1 floor guards against a zero or near-zero mass blowing the ratio up. With
             // torque 1.2 and mass 1.0 the ratio is 1.2, which gives a bar of 0.45 + 0.2 * 1.2 =
             // 0.69.
             float acc = s.Torque / Mathf.Max(0.1f, s.Mass);
-            return new[] { Bar(s.Gearing, 1.5f), Bar(acc, 1.2f), Bar(s.Brake, 0.9f), Bar(set, 1.2f) };
+            return new[] { Bar(s.Gearing, 1.5f), Bar(acc, 1.2f), Bar(s.Brake, 0.9f), Bar(handling, 1.2f) };
         }
 
         /// <summary>

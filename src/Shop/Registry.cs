@@ -166,7 +166,7 @@ namespace MarcosBodyshop.Shop
             if (g == null) { reason = L10n.T("There is no garage '{0}'.", garageId); return null; }
             // Remembered only to pick the message, so an occupied car does not read as "not
             // parked".
-            LandVehicle parked = null;   // a vehicle in the box but taken by a player
+            LandVehicle occupied = null;   // a vehicle in the box but taken by a player
             foreach (BodyshopBay b in g.Bays)
             {
                 LandVehicle v;
@@ -177,10 +177,10 @@ namespace MarcosBodyshop.Shop
                 try { if (b.Accepts != null && !b.Accepts(v)) continue; }
                 catch (Exception e) { Log.Error("[Api] Accepts of bay '" + b.Id + "' failed: " + e.Message); continue; }
                 // A vehicle somebody sits in is not served.
-                if (v.IsOccupied) { parked = v; continue; }
+                if (v.IsOccupied) { occupied = v; continue; }
                 bay = b; reason = null; return v;
             }
-            reason = L10n.T(parked != null
+            reason = L10n.T(occupied != null
                                 ? "Someone is in the vehicle"
                                 : "Vehicle must be parked inside the shop");
             return null;
