@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using WelteNia.Localization;
 using HarmonyLib;
 using Il2CppFishNet;
@@ -103,14 +104,14 @@ internal static class ShopNet
         {
             // The method is matched by name prefix, and the first match in reflection order is
             // taken. If several methods share the prefix, the patched one depends on that order.
-            var original = typeof(QuestManager).GetMethods(global::System.Reflection.BindingFlags.Instance | global::System.Reflection.BindingFlags.Public | global::System.Reflection.BindingFlags.NonPublic).FirstOrDefault(m => m.Name.StartsWith(namePrefix, StringComparison.Ordinal));
+            var original = typeof(QuestManager).GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).FirstOrDefault(m => m.Name.StartsWith(namePrefix, StringComparison.Ordinal));
             if (original == null)
             {
                 Core.Log.Error($"[Net] {namePrefix} not found - the bodyshop works in single player only.");
                 return;
             }
 
-            h.Patch(original, prefix: new HarmonyMethod(typeof(ShopNet).GetMethod(prefix, global::System.Reflection.BindingFlags.NonPublic | global::System.Reflection.BindingFlags.Static)));
+            h.Patch(original, prefix: new HarmonyMethod(typeof(ShopNet).GetMethod(prefix, BindingFlags.NonPublic | BindingFlags.Static)));
             Core.Log.Msg($"[Net] carrier patched: {original.Name}.");
         }
         catch (Exception e) { Core.Log.Error($"[Net] patching {namePrefix} failed - the bodyshop works in single player only: {e.Message}"); }

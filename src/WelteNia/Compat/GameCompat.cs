@@ -21,7 +21,7 @@ static class GameCompat
         if (obj == null) return default;
         var m = Find(obj.GetType(), Inst, names);
         if (m == null) { WarnOnce(obj.GetType(), names, "read"); return default; }
-        try { return (T)Cast<T>(Read(m, obj)); }
+        try { return Cast<T>(Read(m, obj)); }
         catch (Exception e) { WarnOnce(obj.GetType(), names, "read", e); return default; }
     }
 
@@ -32,7 +32,7 @@ static class GameCompat
         if (obj == null) return false;
         var m = Find(obj.GetType(), Inst, names);
         if (m == null) return false;
-        try { value = (T)Cast<T>(Read(m, obj)); return true; }
+        try { value = Cast<T>(Read(m, obj)); return true; }
         catch (Exception e) { WarnOnce(obj.GetType(), names, "read", e); return false; }
     }
 
@@ -49,7 +49,7 @@ static class GameCompat
     {
         var m = Find(type, Stat, names);
         if (m == null) { WarnOnce(type, names, "static read"); return default; }
-        try { return (T)Cast<T>(Read(m, null)); }
+        try { return Cast<T>(Read(m, null)); }
         catch (Exception e) { WarnOnce(type, names, "static read", e); return default; }
     }
 
@@ -163,13 +163,13 @@ static class GameCompat
                 "text not set (vehicles: use GameCompat.SetVehicleName)");
             return false;
         }
-        object v2;
-        try { v2 = Activator.CreateInstance(lsType); }
+        object localized;
+        try { localized = Activator.CreateInstance(lsType); }
         catch (Exception e) { WarnOnce(obj.GetType(), new[] { localizedName }, "create", e); return false; }
-        Call(v2, new[] { "SetNonLocalizedString" }, text ?? string.Empty);
+        Call(localized, new[] { "SetNonLocalizedString" }, text ?? string.Empty);
         var em = lsType.GetNestedType("EMode");
-        if (em != null) Call(v2, new[] { "SetMode" }, Enum.ToObject(em, 0));
-        return Set(obj, v2, localizedName);
+        if (em != null) Call(localized, new[] { "SetMode" }, Enum.ToObject(em, 0));
+        return Set(obj, localized, localizedName);
     }
 
     // -------------------------------------------------------------------

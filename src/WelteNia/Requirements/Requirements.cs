@@ -26,7 +26,7 @@ namespace WelteNia.Requirements
     {
         /// <summary>
         /// Prefix put before log lines of this class so its messages can be picked out of the
-        /// shared log; some lines spell the same text out literally.
+        /// shared log.
         /// </summary>
         private const string Tag = "[Requirements] ";
 
@@ -52,7 +52,7 @@ namespace WelteNia.Requirements
             // Maps each listed dependency to its rule. Dependency does not override equality, so
             // the keys are the very instances in Manifest, which is why each rule is first
             // resolved to its Manifest entry below.
-            Dictionary<Dependency, Need> lists = new Dictionary<Dependency, Need>();
+            Dictionary<Dependency, Need> rules = new Dictionary<Dependency, Need>();
             // A null params array is treated as no rules, so every dependency is then checked
             // against its listed version and listed assembly name alone.
             foreach (Need rule in needs ?? Array.Empty<Need>())
@@ -60,7 +60,7 @@ namespace WelteNia.Requirements
                 // A null entry is logged and skipped instead of stopping the remaining rules.
                 if (rule == null)
                 {
-                    Log.Error("[Requirements] Check got a null rule - it is ignored.");
+                    Log.Error(Tag + "Check got a null rule - it is ignored.");
                     continue;
                 }
                 Dependency dependency = null;
@@ -76,13 +76,13 @@ namespace WelteNia.Requirements
                 if (dependency == null)
                 {
                     // A rule for a package the list never names would check nothing at all.
-                    Log.Error("[Requirements] the rule for " + rule.Name + " names no dependency in thunderstore/manifest.json ("
+                    Log.Error(Tag + "the rule for " + rule.Name + " names no dependency in thunderstore/manifest.json ("
                         + Names() + ") - it is ignored.");
                     continue;
                 }
                 // A second rule for the same dependency replaces the first, so only the last one
                 // given counts.
-                lists[dependency] = rule;
+                rules[dependency] = rule;
             }
 
             // failures collects player sentences in Manifest order; listed collects pairs such as
@@ -94,7 +94,7 @@ namespace WelteNia.Requirements
                 // With no rule, need stays null and every rule-driven setting falls back: the
                 // listed version becomes the minimum, the listed assembly name (or, inside
                 // Installed, the name itself) is searched, and there is no readiness check.
-                lists.TryGetValue(dependency, out Need need);
+                rules.TryGetValue(dependency, out Need need);
                 string minimum = need?.Minimum ?? dependency.Version;
                 string failure = Installed(dependency.Name,
                     minimum: minimum,
@@ -126,7 +126,7 @@ namespace WelteNia.Requirements
             string failed = failures.Count == 0 ? null : string.Join(" ", failures);
             // Said only when the result turns to usable, not on every check.
             if (failed == null && _lastCheck != null)
-                Log.Msg("[Requirements] every dependency in thunderstore/manifest.json is usable: "
+                Log.Msg(Tag + "every dependency in thunderstore/manifest.json is usable: "
                     + (listed.Count == 0 ? "none listed" : string.Join(", ", listed)) + ".");
             // _lastCheck starts as an empty string, not null, so the first fully usable check also
             // logs. Example: calls that fail, pass, pass log the success message once, on the
@@ -265,28 +265,28 @@ namespace WelteNia.Requirements
             // from Plugins, UserLibs or elsewhere is seen too.
             foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
             {
-                AssemblyName assemblyName2;
+                AssemblyName identity;
                 // GetName can throw for some assemblies; such an assembly is skipped so the scan
                 // still covers the rest.
-                try { assemblyName2 = assembly.GetName(); }
+                try { identity = assembly.GetName(); }
                 catch (Exception fault)
                 {
-                    Log.Warning("[Requirements] an assembly without a readable name was skipped: " + fault.Message);
+                    Log.Warning(Tag + "an assembly without a readable name was skipped: " + fault.Message);
                     continue;
                 }
                 // Assembly names are compared ignoring case, unlike the case-sensitive melon name
                 // lookup.
-                if (!string.Equals(assemblyName2.Name, assemblyName, StringComparison.OrdinalIgnoreCase)) continue;
+                if (!string.Equals(identity.Name, assemblyName, StringComparison.OrdinalIgnoreCase)) continue;
                 string file;
                 // Dynamic assemblies and those with an empty Location have no file; they are still
                 // listed as copies but never become straight.
                 try { file = assembly.IsDynamic || string.IsNullOrEmpty(assembly.Location) ? null : assembly.Location; }
                 catch (Exception fault)
                 {
-                    Log.Warning("[Requirements] a " + name + " assembly has no readable location: " + fault.Message);
+                    Log.Warning(Tag + "a " + name + " assembly has no readable location: " + fault.Message);
                     file = null;
                 }
-                copies.Add(assemblyName2.Version?.ToString() + " at " + (file ?? "(no file)"));
+                copies.Add(identity.Version?.ToString() + " at " + (file ?? "(no file)"));
                 // IsStraightInMods answers true when it cannot decide, so an unreadable folder
                 // never makes a copy count as misplaced.
                 if (file != null && straight == null && !IsStraightInMods(file)) straight = file;
@@ -298,7 +298,7 @@ namespace WelteNia.Requirements
             try { loadedFile = loaded?.MelonAssembly?.Location; }
             catch (Exception fault)
             {
-                Log.Warning("[Requirements] the file of the loaded " + name + " is unreadable: " + fault.Message);
+                Log.Warning(Tag + "the file of the loaded " + name + " is unreadable: " + fault.Message);
             }
             // A rule whose Ready returned false gives "not ready"; no readiness check at all gives
             // "no readiness check".
@@ -365,7 +365,7 @@ namespace WelteNia.Requirements
             // Loaded and new enough, but not ready: let the component say why.
             if (explain != null)
                 try { explain(loaded.MelonAssembly?.Assembly); }
-                catch (Exception fault) { Log.Error("[Requirements] explaining why " + name + " is not ready failed: " + fault); }
+                catch (Exception fault) { Log.Error(Tag + "explaining why " + name + " is not ready failed: " + fault); }
 
             // The sentence shows the loaded version string as the melon reports it.
             return Text("{0} {1} did not start. Details are in MelonLoader/Latest.log.", name, version);
@@ -401,7 +401,7 @@ namespace WelteNia.Requirements
             }
             if (!TryParse(version, out System.Version parsed))
             {
-                Log.Warning("[Requirements] the " + name + " version '" + version + "' is unreadable - not checked.");
+                Log.Warning(Tag + "the " + name + " version '" + version + "' is unreadable - not checked.");
                 return null;
             }
             // Tested here as well as in TooOld so that a development build gets its own log line;
@@ -449,7 +449,7 @@ namespace WelteNia.Requirements
             }
             catch (Exception fault)
             {
-                Log.Error("[Requirements] the readiness check of " + name + " threw: " + fault);
+                Log.Error(Tag + "the readiness check of " + name + " threw: " + fault);
                 return false;
             }
         }
@@ -467,7 +467,7 @@ namespace WelteNia.Requirements
             // An unreadable minimum is logged each time it is compared and treated as met.
             if (!TryParse(minimum, out System.Version needed))
             {
-                Log.Error("[Requirements] the minimum version '" + minimum + "' is unreadable - not compared.");
+                Log.Error(Tag + "the minimum version '" + minimum + "' is unreadable - not compared.");
                 return false;
             }
             // System.Version compares part by part as numbers, so 1.9.0 is lower than 1.15.1
@@ -539,7 +539,7 @@ namespace WelteNia.Requirements
             // When no copy turns up anywhere, Installed reports the package as not installed
             // unless an assembly of that name was loaded from outside Mods.
             if (first == null)
-                Log.Error("[Requirements] no " + name + " file in Mods, Plugins or UserLibs.");
+                Log.Error(Tag + "no " + name + " file in Mods, Plugins or UserLibs.");
             // Preferring the misplaced copy makes Installed point at a stray file even when a
             // correct one also sits directly in Mods.
             return misplaced ?? first;
@@ -578,7 +578,7 @@ namespace WelteNia.Requirements
             }
             catch (Exception fault)
             {
-                Log.Warning("[Requirements] the folder of " + path + " could not be compared with Mods: " + fault.Message);
+                Log.Warning(Tag + "the folder of " + path + " could not be compared with Mods: " + fault.Message);
                 // Answering yes means an undecidable path is never reported as misplaced.
                 return true;
             }
