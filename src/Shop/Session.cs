@@ -372,7 +372,7 @@ internal static class Session
         _closeRequested = false;
 
         // Forces the first Tick to send the balance, as no real balance equals int.MinValue.
-        _shownCash = Int32.MinValue;
+        _shownCash = int.MinValue;
 
         // Instant, so the first frame after the fade already shows the vehicle.
         MoveCamera(null, instant: true);
